@@ -1,0 +1,30 @@
+using Microsoft.Data.Sqlite;
+
+namespace TouchPOS.Data;
+
+/// <summary>Helper extensions for SQLite connections.</summary>
+internal static class SqliteExtensions
+{
+    /// <summary>
+    /// The command is disposed before returning, and an empty parameters array runs the SQL
+    /// unparameterised.
+    /// </summary>
+    public static void ExecuteNonQuery(this SqliteConnection conn, string sql,
+        params SqliteParameter[] parameters)
+    {
+        using var cmd = new SqliteCommand(sql, conn);
+        cmd.Parameters.AddRange(parameters);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// The cast is direct, so T must match the provider's result type; integers come back as long.
+    /// </summary>
+    public static T? ExecuteScalar<T>(this SqliteConnection conn, string sql,
+        params SqliteParameter[] parameters)
+    {
+        using var cmd = new SqliteCommand(sql, conn);
+        cmd.Parameters.AddRange(parameters);
+        return (T?)cmd.ExecuteScalar();
+    }
+}
