@@ -2185,7 +2185,7 @@ public class Database
     /// <summary>Replace local menu data with the server's view (never with our own counts).
     /// Rows edited locally after <paramref name="keepEditsSince"/> are kept as they are —
     /// OnlineId ties intact so the sync echo confirms rather than duplicates them.</summary>
-    public void ApplyServerMenu(TouchPOS.Services.ServerMenu m, long? keepEditsSince)
+    public void ApplyServerMenu(TouchPOS.Services.ServerMenu m, long? keepEditsSince = null)
     {
         using var conn = Open();
         // Every step of the server merge runs in this one transaction, so a failure part-way

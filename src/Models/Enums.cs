@@ -5,5 +5,5 @@ namespace TouchPOS.Models;
 /// </summary>
 public enum OrderStatus   { Open, Paid, Voided }
 public enum OrderType      { EatIn, Collection, Delivery }
-public enum PaymentMethod  { None, Cash, Card }
+public enum PaymentMethod  { None, Cash, Card, Online }
 public enum TableStatus    { Free, Occupied, Reserved }

@@ -11,11 +11,11 @@ public static class DayClose
         var today = DateTime.Today;
         var settings = App.Db.GetSettings();
         // Net is derived as revenue minus VAT further down, not read separately.
-        var (orders, rev, vat, del, col, cash, card) = App.Db.GetDailySummary(today, online: true);
-        int drawer = App.Db.GetCashDrawerCount(today, online: true);
-        var drivers = App.Db.GetDriverSummary(today, online: true);
-        var events = App.Db.GetCashDrawerEvents(today, online: true);
-        var topItems = App.Db.GetTopItems(today, online: true).ToList();
+        var (orders, rev, vat, del, col, cash, card) = App.Db.GetDailySummary(today, currentPeriodOnly: true);
+        int drawer = App.Db.GetCashDrawerCount(today, currentPeriodOnly: true);
+        var drivers = App.Db.GetDriverSummary(today, currentPeriodOnly: true);
+        var events = App.Db.GetCashDrawerEvents(today, currentPeriodOnly: true);
+        var topItems = App.Db.GetTopItems(today, currentPeriodOnly: true).ToList();
 
         bool printed;
         try
@@ -24,7 +24,7 @@ public static class DayClose
             // printed.
             printed = await PrintService.PrintZReportAsync(today, orders, rev, vat, rev - vat,
                 del, col, cash, card, drawer, drivers, topItems, settings,
-                App.Db.GetCashSplit(today, online: true), App.Db.GetDeliveryCharges(today, online: true),
+                App.Db.GetCashSplit(today, currentPeriodOnly: true), App.Db.GetDeliveryCharges(today, currentPeriodOnly: true),
                 OnlineOrdersService.ReportTotals(today));
         }
         catch { printed = false; }

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using TouchPOS.Models;
 using static TouchPOS.Services.RestHttp;
+using static TouchPOS.Services.RestJson;
 
 namespace TouchPOS.Services;
 

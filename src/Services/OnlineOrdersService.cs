@@ -266,8 +266,8 @@ public static class OnlineOrdersService
             CreatedAt = DateTime.TryParse(o.CreatedAt, out var ca) ? ca : DateTime.Now,
             CompletedAt = DateTime.Now,
             // Collection and dine-in keep their own kind; anything else files as delivery.
-            OrderType = o.Service == "collection" ? OrderType.TakeAway
-                      : o.Service == "dine_in" ? OrderType.DineIn
+            OrderType = o.Service == "collection" ? OrderType.Collection
+                      : o.Service == "dine_in" ? OrderType.EatIn
                       : OrderType.Delivery,
             CustomerName = o.CustomerName, CustomerPhone = o.CustomerPhone, DeliveryAddress = o.DeliveryAddress,
             DeliveryCharge = o.DeliveryCharge, DiscountAmount = o.DiscountAmount,
@@ -408,13 +408,15 @@ public static class OnlineOrdersService
             Str(d, "created_at"),
             rawPayment,
             Str(d, "scheduled_time"),
-            secs);
+            secs)
+        {
         // The deadline is taken from this machine's clock at parse time. It is re-based on every
         // fetch, from the seconds the site reports as left.
-        order.AcceptBy = secs is { } left ? DateTime.Now.AddSeconds(left) : null;
+        AcceptBy = secs is { } left ? DateTime.Now.AddSeconds(left) : null,
         // This replaces the normalised payment passed to the constructor with the site's raw name,
         // lowercased. IsCard and the report totals depend on these raw names.
-        order.RawPayment = Str(d, "payment_method").ToLowerInvariant();
+        RawPayment = Str(d, "payment_method").ToLowerInvariant(),
+        };
         return order;
     }
 

@@ -123,6 +123,17 @@ internal static class RestHttp
             : Enumerable.Empty<JsonElement>();
 }
 
+/// <summary>RestHttp's JSON readers as plain methods, for callers that name them through
+/// <c>using static</c> (which brings extension methods in only as extensions).</summary>
+internal static class RestJson
+{
+    public static string S(JsonElement e, string k, string def = "") => e.S(k, def);
+    public static int I(JsonElement e, string k, int def = 0) => e.I(k, def);
+    public static decimal D(JsonElement e, string k, decimal def = 0m) => e.D(k, def);
+    public static bool B(JsonElement e, string k, bool def = false) => e.B(k, def);
+    public static IEnumerable<JsonElement> Arr(JsonElement e, string k) => e.Arr(k);
+}
+
 /// <summary>One delivery zone: name, fee and the postcodes it covers.</summary>
 public record WebZone(string Name, decimal Fee, string Postcodes);
 

@@ -26,7 +26,7 @@ public partial class HomeWindow : Window
         UpdateOnlineBadge();
 
         // Menu on/off toggle shows only when RestaurantLink is configured.
-        MenuOnOffButton.Visibility = RestaurantLink.Url() != null
+        MenuOnOffButton.Visibility = RestaurantLink.Url("") != null
             ? Visibility.Visible : Visibility.Collapsed;
 
         // Keep the offline grace-period strip in sync.

@@ -15,7 +15,7 @@ public partial class OrdersWindow : Window
         {
             var order = App.Db.GetFullOrder(id); if (order == null) return;
             var settings = App.Db.GetSettings();
-            var pay = new PaymentViewModel(order.Total, settings.Currency, allowDone: false);
+            var pay = new PaymentViewModel(order.Total, settings.Currency, allowNotPaid: false);
             new PaymentWindow(pay) { Owner = this }.ShowDialog();
             // Closing the dialog without confirming leaves the order unpaid and unchanged.
             if (!pay.Confirmed) return;
