@@ -1349,7 +1349,7 @@ public class Database
     }
 
     public (int count, decimal revenue, decimal tax,
-            int collectionCount, int deliveryCount,
+            int deliveryCount, int collectionCount,
             decimal cashTotal, decimal cardTotal)
         GetDailySummary(DateTime date, bool currentPeriodOnly = true)
     {
@@ -1404,10 +1404,10 @@ public class Database
         using var conn = Open();
         var periodFilter = currentPeriodOnly ? "AND ZReported=0" : "";
         using var cmd = new SqliteCommand($"""
-            SELECT COALESCE(SUM(CASE WHEN COALESCE(ClerkName,'')!='Online' THEN DeliveryCharge ELSE 0 END),0),
-                   COALESCE(SUM(CASE WHEN ClerkName='Online' THEN DeliveryCharge ELSE 0 END),0),
-                   COALESCE(SUM(CASE WHEN COALESCE(ClerkName,'')!='Online' THEN 1 ELSE 0 END),0),
-                   COALESCE(SUM(CASE WHEN ClerkName='Online' THEN 1 ELSE 0 END),0)
+            SELECT COALESCE(SUM(CASE WHEN ClerkName='Online' THEN DeliveryCharge ELSE 0 END),0),
+                   COALESCE(SUM(CASE WHEN COALESCE(ClerkName,'')!='Online' THEN DeliveryCharge ELSE 0 END),0),
+                   COALESCE(SUM(CASE WHEN ClerkName='Online' THEN 1 ELSE 0 END),0),
+                   COALESCE(SUM(CASE WHEN COALESCE(ClerkName,'')!='Online' THEN 1 ELSE 0 END),0)
             FROM Orders WHERE substr(CreatedAt,1,10)=@d AND Status=1 AND OrderType=2 {periodFilter}
         """, conn);
         cmd.Parameters.AddWithValue("@d", date.ToString("yyyy-MM-dd"));

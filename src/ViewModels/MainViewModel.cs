@@ -600,7 +600,8 @@ namespace TouchPOS.ViewModels
             // With an open tab, _loadedOrderId makes this save update the existing order and not
             // create a new one.
             var order = BuildCurrentOrder(OrderStatus.Paid);
-            order.AmountPaid = vm.Method == PaymentMethod.None ? 0 : vm.Tendered;
+            // Store no more than the total, so change isn't booked as paid.
+            order.AmountPaid = vm.Method == PaymentMethod.None ? 0 : Math.Min(vm.Tendered, order.Total);
             order.PaymentMethod = vm.Method;
             order.CompletedAt = DateTime.Now;
 
@@ -610,8 +611,10 @@ namespace TouchPOS.ViewModels
             if (_orderType == OrderType.EatIn && !string.IsNullOrEmpty(TableNumber))
                 FreeTable(TableNumber);
 
-            // Print receipt
-            PrintService.PrintReceiptAsync(order, _settings);
+            // Print receipt: it shows the amount given and the change due
+            var receipt = App.Db.GetFullOrder(order.Id) ?? order;
+            receipt.AmountPaid = vm.Method == PaymentMethod.None ? 0 : vm.Tendered;
+            PrintService.PrintReceiptAsync(receipt, _settings);
 
             // Print kitchen only if not already sent (no "Send to Kitchen" was pressed)
             if (wasNotSentToKitchen)
