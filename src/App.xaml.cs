@@ -54,5 +54,7 @@ public partial class App : Application
         MenuSyncService.Start();
         BackOfficeCommands.Start();
         DispatchService.StartAutoSync();
+
+        new HomeWindow().Show();
     }
 }

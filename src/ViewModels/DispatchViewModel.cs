@@ -84,6 +84,10 @@ namespace TouchPOS.ViewModels
             // UNASSIGNED.
             string driverName = chosenDriver?.Name ?? "";
             App.Db.UpdateOrderDriver(order.Id, driverId, driverName);
+            // Tell the website, which matches the stored order by its id and creation time.
+            var stored = App.Db.GetFullOrder(order.Id);
+            if (stored != null && chosenDriver != null) Services.DriverPOSService.Assign(chosenDriver, stored.Id, stored.CreatedAt);
+            else if (stored != null) Services.DriverPOSService.Unassign(stored.Id, stored.CreatedAt);
             Load();
         }
     }

@@ -109,6 +109,7 @@ namespace TouchPOS.ViewModels
                 OnPropertyChanged(nameof(IsDelivery));
                 OnPropertyChanged(nameof(DriverDisplay));
                 OnPropertyChanged(nameof(EatInColor));
+                OnPropertyChanged(nameof(ShowEatInPill));
                 OnPropertyChanged(nameof(CollectionColor));
                 OnPropertyChanged(nameof(DeliveryColor));
                 OnPropertyChanged(nameof(OrderTypeDisplay));

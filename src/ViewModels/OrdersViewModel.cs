@@ -109,6 +109,8 @@ namespace TouchPOS.ViewModels
         {
             if (SelectedOrder == null || SelectedDriver == null) return;
             App.Db.SetOrderDriver(SelectedOrder.Id, SelectedDriver.Id, SelectedDriver.Name);
+            // Tell the website, which matches the stored order by its id and creation time.
+            if (App.Db.GetFullOrder(SelectedOrder.Id) is { } stored) Services.DriverPOSService.Assign(SelectedDriver, stored.Id, stored.CreatedAt);
             Status = $"Driver {SelectedDriver.Name} assigned to order #{SelectedOrder.Id}.";
             // Reloading after assignment refreshes the driver name on the row but also clears the
             // selection.
