@@ -417,6 +417,10 @@ public class Database
         Tombstone(conn, "MenuItems", "CategoryId=@id", id);
         Tombstone(conn, "Categories", "Id=@id", id);
         using var tx = conn.BeginTransaction();
+        // Their items' junction rows go first, as DeleteMenuItem's do.
+        foreach (var t in new[] { "ItemOptions", "MenuItemOptionSets" })
+            conn.ExecuteNonQuery(tx, $"DELETE FROM {t} WHERE MenuItemId IN (SELECT Id FROM MenuItems WHERE CategoryId=@id)",
+                new SqliteParameter("@id", id));
         using (var cmd1 = conn.CreateCommand())
         {
             cmd1.Transaction = tx;
@@ -2007,7 +2011,7 @@ public class Database
         // is set so GetPendingRestaurantSyncOrders pushes the corrected order back out. The header
         // update, line delete and line inserts all run on this connection. Their commit is the
         // tx.Commit at the end.
-        conn.ExecuteNonQuery(
+        conn.ExecuteNonQuery(tx,
             "UPDATE Orders SET DeliveryCharge=@d, DiscountAmount=@disc, AmountPaid=@ap, PaymentMethod=@pm,\n" +
             "                               SyncPending=0, RestaurantSyncPending=1 WHERE Id=@id",
             new SqliteParameter("@d", (double)delivery), new SqliteParameter("@disc", (double)discount),
@@ -2015,9 +2019,9 @@ public class Database
             new SqliteParameter("@pm", (int)method), new SqliteParameter("@id", id));
         // The lines are replaced wholesale. Any till line not matched above is dropped from the
         // order.
-        conn.ExecuteNonQuery("DELETE FROM OrderItems WHERE OrderId=@id", new SqliteParameter("@id", id));
+        conn.ExecuteNonQuery(tx, "DELETE FROM OrderItems WHERE OrderId=@id", new SqliteParameter("@id", id));
         foreach (var i in updated)
-            conn.ExecuteNonQuery("INSERT INTO OrderItems (OrderId, MenuItemId, Name, UnitPrice, Quantity, Notes, Options, OptionsCharge)\n" +
+            conn.ExecuteNonQuery(tx, "INSERT INTO OrderItems (OrderId, MenuItemId, Name, UnitPrice, Quantity, Notes, Options, OptionsCharge)\n" +
                                  "                                   VALUES (@oid,@mid,@n,@up,@q,@notes,@opts,@oc)",
                 new SqliteParameter("@oid", id), new SqliteParameter("@mid", i.MenuItemId),
                 new SqliteParameter("@n", i.Name), new SqliteParameter("@up", (double)i.UnitPrice),

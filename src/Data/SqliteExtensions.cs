@@ -17,6 +17,16 @@ internal static class SqliteExtensions
         cmd.ExecuteNonQuery();
     }
 
+    /// <summary>The same, for a connection with a pending transaction, which every command on it
+    /// must name.</summary>
+    public static void ExecuteNonQuery(this SqliteConnection conn, SqliteTransaction tx, string sql,
+        params SqliteParameter[] parameters)
+    {
+        using var cmd = new SqliteCommand(sql, conn, tx);
+        cmd.Parameters.AddRange(parameters);
+        cmd.ExecuteNonQuery();
+    }
+
     /// <summary>
     /// The cast is direct, so T must match the provider's result type; integers come back as long.
     /// </summary>
