@@ -11,15 +11,11 @@ internal static class SqliteExtensions
     /// </summary>
     public static void ExecuteNonQuery(this SqliteConnection conn, string sql,
         params SqliteParameter[] parameters)
-    {
-        using var cmd = new SqliteCommand(sql, conn);
-        cmd.Parameters.AddRange(parameters);
-        cmd.ExecuteNonQuery();
-    }
+        => conn.ExecuteNonQuery(null, sql, parameters);
 
     /// <summary>The same, for a connection with a pending transaction, which every command on it
     /// must name.</summary>
-    public static void ExecuteNonQuery(this SqliteConnection conn, SqliteTransaction tx, string sql,
+    public static void ExecuteNonQuery(this SqliteConnection conn, SqliteTransaction? tx, string sql,
         params SqliteParameter[] parameters)
     {
         using var cmd = new SqliteCommand(sql, conn, tx);
