@@ -56,5 +56,11 @@ public partial class App : Application
         DispatchService.StartAutoSync();
 
         new HomeWindow().Show();
+        // From here on, closing the last window that is shown ends the program. The shared touch
+        // keyboard only hides, so it does not keep the program running.
+        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.UnloadedEvent, new RoutedEventHandler((closed, _) =>
+        {
+            if (!Windows.OfType<Window>().Any(w => w != closed && w.IsVisible)) Shutdown();
+        }));
     }
 }

@@ -405,8 +405,9 @@ public class Database
         else
             conn.ExecuteNonQuery("UPDATE Categories SET Name=@n, Color=@c, SortOrder=@s, RowGroup=@rg WHERE Id=@id", new SqliteParameter("@n", cat.Name), new SqliteParameter("@c", cat.Color), new SqliteParameter("@s", cat.SortOrder), new SqliteParameter("@rg", cat.RowGroup), new SqliteParameter("@id", cat.Id));
         // last_insert_rowid is read on the same connection that did the insert, which it must be
-        // to return this row's Id.
-        MenuEdited("Categories", cat.Id > 0 ? cat.Id : (int)conn.ExecuteScalar<long>("SELECT last_insert_rowid()"));
+        // to return this row's Id. The new Id is given back to the category.
+        if (cat.Id == 0) cat.Id = (int)conn.ExecuteScalar<long>("SELECT last_insert_rowid()");
+        MenuEdited("Categories", cat.Id);
     }
 
     public void DeleteCategory(int id)
@@ -491,7 +492,8 @@ public class Database
             conn.ExecuteNonQuery("UPDATE MenuItems SET Name=@n, Price=@p, CategoryId=@c, Color=@col, IsAvailable=@a, SortOrder=@s WHERE Id=@id",
                 new SqliteParameter("@n", item.Name), new SqliteParameter("@p", (double)item.Price), new SqliteParameter("@c", item.CategoryId),
                 new SqliteParameter("@col", item.Color), new SqliteParameter("@a", item.IsAvailable ? 1 : 0), new SqliteParameter("@s", item.SortOrder), new SqliteParameter("@id", item.Id));
-        MenuEdited("MenuItems", item.Id > 0 ? item.Id : (int)conn.ExecuteScalar<long>("SELECT last_insert_rowid()"));
+        if (item.Id == 0) item.Id = (int)conn.ExecuteScalar<long>("SELECT last_insert_rowid()");
+        MenuEdited("MenuItems", item.Id);
     }
 
     public void DeleteMenuItem(int id)
@@ -1581,9 +1583,11 @@ public class Database
         };
         // The header reader is closed before the item query runs on the same connection.
         r.Close();
-        // VAT-on-delivery is read from the current settings rather than stored per order. A
+        // The VAT settings are read from the current settings rather than stored per order. A
         // reprint follows today's setting.
-        order.VatOnDelivery = GetSettings().VatOnDelivery;
+        var settings = GetSettings();
+        (order.VatEnabled, order.VatInclusive, order.VatOnDelivery) =
+            (settings.VatEnabled, settings.VatInclusive, settings.VatOnDelivery);
         using var ic = new SqliteCommand("""
             SELECT MenuItemId, Name, UnitPrice, Quantity, Options, OptionsCharge, Notes
             FROM OrderItems WHERE OrderId=@id ORDER BY Id

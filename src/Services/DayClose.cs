@@ -31,7 +31,7 @@ public static class DayClose
 
         // The push runs whether or not printing succeeded.
         await OnlineSyncService.PushZReportAsync(today, orders, rev, vat, rev - vat, del, col, cash, card,
-            drawer, events, drivers);
+            drawer, events.Select(e => (e.time, e.staffName)).ToList(), drivers);
         // Mark the DB as reported regardless of the print outcome.
         App.Db.MarkZReported(today);
         // Skipped when the close comes from the back office, where no cashier is at the till.

@@ -658,9 +658,9 @@ namespace TouchPOS.ViewModels
         // ✦ Called by MainWindow after the overlay FloorPlanView closes
         public void HandleFloorPlanResult(FloorPlanViewModel fpVm)
         {
-            if (fpVm.FoundOpenOrder != null)
+            if (fpVm.ChosenTable != null && fpVm.FoundOpenOrder != null)
             {
-                // Table has an open order — resume it, no need for a table name
+                // A table with an open order was chosen — resume it, no need for a table name
                 LoadExistingOrder(fpVm.FoundOpenOrder);
                 return;
             }
@@ -698,6 +698,7 @@ namespace TouchPOS.ViewModels
             foreach (var item in order.Items)
                 OrderItems.Add(item);
             _kitchenNote = order.KitchenNote;
+            _discountAmount = order.DiscountAmount;
             OnPropertyChanged(nameof(KitchenNote));
             // Mark all existing items as already sent — only new additions will be newly printed
             _sentToKitchenItems = order.Items.Select(SnapshotItem).ToList();

@@ -805,8 +805,7 @@ public class SettingsViewModel : BaseViewModel
         var cat = new Category { Name = "New Category", Color = "#2196F3" };
         App.Db.SaveCategory(cat);
         LoadCategories();
-        // Assumes the new category comes last in GetCategories order.
-        SelectedCategory = Categories.LastOrDefault();
+        SelectedCategory = Categories.FirstOrDefault(c => c.Id == cat.Id);
     }
 
     private void SaveCategory()

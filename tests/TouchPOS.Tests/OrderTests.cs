@@ -106,6 +106,21 @@ public class OrderTests
         Assert.Equal(newest, t.Db.GetOpenOrderForTable("T5")!.Id);
     }
 
+    [Fact]
+    public void OrderReadBackKeepsItsTotalWhenPricesExcludeVat()
+    {
+        using var t = new TempDb();
+        var settings = t.Db.GetSettings();
+        settings.VatInclusive = false;
+        t.Db.SaveSettings(settings);
+        var order = new Order { VatInclusive = false, Items = { Line("Pizza", 10.00m) } };
+
+        var back = t.Db.GetFullOrder(t.Db.SaveOrder(order))!;
+
+        Assert.Equal(12.00m, order.Total);
+        Assert.Equal(order.Total, back.Total);
+    }
+
     private static OrderItem Line(string name, decimal price) => new() { Name = name, UnitPrice = price, Quantity = 1 };
 
     private static Order Priced(bool enabled, bool inclusive, bool onDelivery) => new()

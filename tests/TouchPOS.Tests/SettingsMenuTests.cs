@@ -75,6 +75,19 @@ public class SettingsMenuTests
     }
 
     [Fact]
+    public void NewCategoryAndDishAreGivenTheIdTheyAreListedUnder()
+    {
+        using var t = new TempDb();
+        var cat = new Category { Name = "Desserts", Color = "#2196F3" };
+        t.Db.SaveCategory(cat);
+        var dish = new MenuItem { Name = "Tiramisu", Price = 5m, CategoryId = cat.Id };
+        t.Db.SaveMenuItem(dish);
+
+        Assert.Equal("Desserts", t.Db.GetCategories().Single(c => c.Id == cat.Id).Name);
+        Assert.Equal("Tiramisu", t.Db.GetAllMenuItems().Single(i => i.Id == dish.Id).Name);
+    }
+
+    [Fact]
     public void DeleteCategoryRemovesItsItemsAndTheirLinks()
     {
         using var t = new TempDb();
