@@ -55,12 +55,19 @@ public partial class App : Application
         BackOfficeCommands.Start();
         DispatchService.StartAutoSync();
 
-        new HomeWindow().Show();
         // From here on, closing the last window that is shown ends the program. The shared touch
         // keyboard only hides, so it does not keep the program running.
-        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.UnloadedEvent, new RoutedEventHandler((closed, _) =>
+        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((loaded, _) =>
         {
-            if (!Windows.OfType<Window>().Any(w => w != closed && w.IsVisible)) Shutdown();
+            var window = (Window)loaded;
+            window.Closed -= ShutdownIfNoWindowShown;
+            window.Closed += ShutdownIfNoWindowShown;
         }));
+        new HomeWindow().Show();
+    }
+
+    void ShutdownIfNoWindowShown(object? closed, EventArgs e)
+    {
+        if (!Windows.OfType<Window>().Any(w => w != closed && w.IsVisible)) Shutdown();
     }
 }
