@@ -21,8 +21,8 @@ public class Order
 
     /// <summary>
     /// VAT portion of the order. When VatEnabled is true, extracted from (or added to) the total
-    /// based on whether the order is VAT-inclusive. For inclusive orders the delivery charge is
-    /// part of the taxable amount when VatOnDelivery is set. When VatEnabled is false, returns 0.
+    /// based on whether the order is VAT-inclusive. The delivery charge is part of the taxable
+    /// amount when VatOnDelivery is set. When VatEnabled is false, returns 0.
     /// </summary>
     public decimal TaxRate { get; set; } = 0.20m;
     /// <summary>
@@ -41,10 +41,10 @@ public class Order
         get
         {
             if (!VatEnabled) return 0m;
-            // Exclusive VAT is charged on items only; the delivery charge is never taxed on this
-            // path.
+            // Exclusive VAT is added on the items, and on the delivery charge when VatOnDelivery
+            // is set.
             if (!VatInclusive)
-                return Subtotal * TaxRate;
+                return (Subtotal + (VatOnDelivery ? DeliveryCharge : 0m)) * TaxRate;
             // Inclusive: VAT is extracted from the inclusive price
             decimal taxableAmount = Subtotal + (VatOnDelivery ? DeliveryCharge : 0m);
             // Extracts VAT from a gross figure: 120.00 at 0.20 gives 120 × 0.20 / 1.20 = 20.00. No

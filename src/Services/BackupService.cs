@@ -23,13 +23,13 @@ public static class BackupService
     /// though the POS is holding the file open.</summary>
     public static string? Save(string zipPath)
     {
+        // Random temp name, so two backups cannot collide on the snapshot file.
+        string snapshot = Path.Combine(Path.GetTempPath(), $"touchpos-backup-{Guid.NewGuid():N}.db");
         try
         {
             if (!File.Exists(DbPath))
                 return "There's nothing to back up yet.";
 
-            // Random temp name, so two backups cannot collide on the snapshot file.
-            string snapshot = Path.Combine(Path.GetTempPath(), $"touchpos-backup-{Guid.NewGuid():N}.db");
             using (var source = new SqliteConnection("Data Source=" + DbPath))
             using (var target = new SqliteConnection("Data Source=" + snapshot + ";Pooling=False"))
             {
@@ -56,6 +56,8 @@ public static class BackupService
         }
         catch (Exception ex)
         {
+            // Clean-up is best effort so the real error message still reaches the cashier.
+            try { File.Delete(snapshot); } catch { }
             return "Backup failed: " + ex.Message;
         }
     }
@@ -121,6 +123,7 @@ public static class BackupService
         }
         catch (Exception ex)
         {
+            try { File.Delete(extracted); } catch { }
             return "Restore failed: " + ex.Message;
         }
     }

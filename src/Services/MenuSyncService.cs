@@ -55,7 +55,13 @@ public static class MenuSyncService
     {
         // Only one pass runs at a time; an overlapping call sets a rerun flag and reports success
         // rather than waiting.
-        if (Interlocked.Exchange(ref _running, 1) == 1) { _runAgain = true; return true; }
+        if (Interlocked.Exchange(ref _running, 1) == 1)
+        {
+            _runAgain = true;
+            // A pass that ended between the exchange and the flag missed it, so the guard is
+            // tried once more; if it is free now, this call runs the pass itself.
+            if (Interlocked.Exchange(ref _running, 1) == 1) return true;
+        }
         try
         {
             var key = LicenseService.Instance.ValidKey;

@@ -156,10 +156,10 @@ namespace TouchPOS.Services
         public (string Value, string Label)? NextStep => Status switch
         {
             "accepted"         => ("preparing", "PREPARING"),
-            "preparing"        => Service == "delivery"
+            "preparing"        => ("ready", Service == "delivery" ? "READY" : "READY TO COLLECT"),
+            "ready"            => Service == "delivery"
                                     ? ("out_for_delivery", "OUT FOR DELIVERY")
-                                    : ("ready", "READY TO COLLECT"),
-            "ready"            => ("completed", Service == "delivery" ? "DELIVERED" : "COLLECTED"),
+                                    : ("completed", "COLLECTED"),
             "out_for_delivery" => ("completed", "DELIVERED"),
             _                  => null,
         };

@@ -27,6 +27,7 @@ public static class OnlineOrdersService
     private static readonly HashSet<int> Announced = new();// handed to the till for a table, once
     private static System.Threading.Timer? _poll;
     private static int _busy;
+    private static int _life;                              // counts Restarts, so a fetch begun before one is dropped
 
     /// <summary>Online orders waiting for someone to accept or reject.</summary>
     public static int PendingCount => Orders.Count(o => o.IsPending);
@@ -80,7 +81,7 @@ public static class OnlineOrdersService
     {
         // The marks are cleared and first-fetch mode is restored in one locked step, so a fetch
         // running at the same moment never sees only half of them cleared.
-        lock (Seen) { Seen.Clear(); Printed.Clear(); Announced.Clear(); _firstPoll = true; }
+        lock (Seen) { Seen.Clear(); Printed.Clear(); Announced.Clear(); _firstPoll = true; _life++; }
         Orders = new List<OnlineOrder>();
         Ui(() => OrdersChanged?.Invoke());
         Start();
@@ -117,6 +118,7 @@ public static class OnlineOrdersService
         if (Interlocked.Exchange(ref _busy, 1) == 1) return;
         try
         {
+            int life = _life;
             string? url = Endpoint(true);
             if (url == null) return;
             var res = await Http.SendAsync(Request(HttpMethod.Get, url));
@@ -127,6 +129,8 @@ public static class OnlineOrdersService
 
             // Entries that Parse rejects are skipped, so the rest of the list still loads.
             var fresh = arr.EnumerateArray().Select(Parse).Where(o => o != null).Select(o => o!).ToList();
+            // A Restart while the request was out means these are the old site's orders.
+            if (life != _life) return;
 
             // Pending orders not alerted for yet. With auto-accept on they are accepted here
             // instead of waiting for a yes or a no.
@@ -209,8 +213,11 @@ public static class OnlineOrdersService
                 }
                 // On the first fetch the ids are still recorded, so orders already there never
                 // print later either.
+                // A print that throws loses its mark, so the next fetch prints it, and this fetch
+                // still refreshes the list.
                 if (justRecorded && !first2 && settings.PrintOnlineOrders)
-                    await PrintAsync(o, settings);
+                    try { await PrintAsync(o, settings); }
+                    catch { lock (Seen) Printed.Remove(o.Id); }
             }
 
             Ui(() => OrdersChanged?.Invoke());
@@ -239,14 +246,19 @@ public static class OnlineOrdersService
     {
         // This is marked as printed before the record is saved and printed. The next fetch sees
         // the order as accepted and must not print it a second time.
+        // If saving or printing throws, the mark is taken off again so a later fetch prints it.
         lock (Seen) { Printed.Add(o.Id); }
-        Order record = BuildOrder(o, settings);
-        App.Db.SaveOrder(record);
-        if (settings.PrintOnlineOrders)
+        try
         {
-            await PrintService.PrintKitchenAsync(record, settings);
-            await PrintService.PrintReceiptAsync(record, settings);
+            Order record = BuildOrder(o, settings);
+            App.Db.SaveOrder(record);
+            if (settings.PrintOnlineOrders)
+            {
+                await PrintService.PrintKitchenAsync(record, settings);
+                await PrintService.PrintReceiptAsync(record, settings);
+            }
         }
+        catch { lock (Seen) Printed.Remove(o.Id); throw; }
     }
 
     private static async Task PrintAsync(OnlineOrder o, AppSettings settings)
@@ -389,10 +401,10 @@ public static class OnlineOrdersService
 
         int? secs = d.TryGetProperty("accept_seconds_left", out var sl) && sl.ValueKind == JsonValueKind.Number
             ? sl.GetInt32() : null;
-        string rawPayment = Str(d, "payment_method") switch
+        string rawPayment = Str(d, "payment_method").ToLowerInvariant() switch
         {
             "cash" => "cash",
-            "sumup" or "card_machine" or "card" or "trustpay" => "card",   // All other kinds of card
+            "sumup" or "card_machine" or "card" or "trustpay" or "stripe" => "card",   // All other kinds of card
             _ => "online",
         };
         var order = new OnlineOrder(

@@ -146,20 +146,24 @@ public static class SumUpSoloService
             var live = "";
             // The live status call is best effort: if it fails, the answer still reports the
             // pairing state, just without state or battery.
-            var sresp = await Http.SendAsync(Req(HttpMethod.Get,
-                Merchant(s) + "/readers/" + Uri.EscapeDataString(s.SumUpReaderId) + "/status", s));
-            if (sresp.IsSuccessStatusCode)
+            try
             {
-                using var sdoc = System.Text.Json.JsonDocument.Parse(
-                    await sresp.Content.ReadAsStringAsync());
-                var sroot = sdoc.RootElement.TryGetProperty("data", out var sd) ? sd : sdoc.RootElement;
-                var lstate = sroot.TryGetProperty("status", out var st) ? st.GetString() : "";
-                var battery = sroot.TryGetProperty("battery_level", out var b)
-                           && b.ValueKind == System.Text.Json.JsonValueKind.Number
-                              ? $", battery {b.GetDouble():0}%" : "";
-                // Example: state "ONLINE" with battery 87.4 gives " · online, battery 87%".
-                live = " · " + (lstate ?? "").ToLowerInvariant() + battery;
+                var sresp = await Http.SendAsync(Req(HttpMethod.Get,
+                    Merchant(s) + "/readers/" + Uri.EscapeDataString(s.SumUpReaderId) + "/status", s));
+                if (sresp.IsSuccessStatusCode)
+                {
+                    using var sdoc = System.Text.Json.JsonDocument.Parse(
+                        await sresp.Content.ReadAsStringAsync());
+                    var sroot = sdoc.RootElement.TryGetProperty("data", out var sd) ? sd : sdoc.RootElement;
+                    var lstate = sroot.TryGetProperty("status", out var st) ? st.GetString() : "";
+                    var battery = sroot.TryGetProperty("battery_level", out var b)
+                               && b.ValueKind == System.Text.Json.JsonValueKind.Number
+                                  ? $", battery {b.GetDouble():0}%" : "";
+                    // Example: state "ONLINE" with battery 87.4 gives " · online, battery 87%".
+                    live = " · " + (lstate ?? "").ToLowerInvariant() + battery;
+                }
             }
+            catch { /* no live status: the pairing state is still shown */ }
 
             // Anything that isn't a known pairing state is shown as SumUp sent it, with the live
             // text added.

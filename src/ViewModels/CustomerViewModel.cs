@@ -247,7 +247,8 @@ public class CustomerViewModel : BaseViewModel
             PostcodeStatus = found.Count == 0 ? "Postcode not found. Check it, or type the address below." : "";
             OnPropertyChanged(nameof(HasPostcodeResults));
         }
-        catch (OperationCanceledException) { }
+        // Only our own cancel is silent; the client's timeout is a failure like any other.
+        catch (OperationCanceledException) when (cts.IsCancellationRequested) { }
         catch { if (!cts.IsCancellationRequested) PostcodeStatus = "Couldn't look the postcode up (no internet?). Type the address below."; }
     }
 
@@ -271,6 +272,7 @@ public class CustomerViewModel : BaseViewModel
        (which UPDATES that same record instead of creating a duplicate). */
     private void FillFormFromCustomer(Customer c)
     {
+        _lookup?.Cancel();
         _editingCustomerId = c.Id;
         _filling = true;
         Name = c.Name;
@@ -294,6 +296,7 @@ public class CustomerViewModel : BaseViewModel
 
     private void ClearForm()
     {
+        _lookup?.Cancel();
         _editingCustomerId = null;
         // The field is set directly so the setter doesn't fill the form again from the old
         // selection.

@@ -67,7 +67,7 @@ public class DiscountViewModel : BaseViewModel
             var pct = Math.Min(raw, 100m);
             // 15% of 23.45 is 3.5175, rounded to 3.52.
             DiscountValue = Math.Round(_orderSubtotal * pct / 100m, 2);
-            DiscountPreview = $"{pct:F0}%  =  {_currency}{DiscountValue:F2} off";
+            DiscountPreview = $"{pct:0.##}%  =  {_currency}{DiscountValue:F2} off";
         }
         else
         {

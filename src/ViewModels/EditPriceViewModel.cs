@@ -41,8 +41,9 @@ public class EditPriceViewModel : BaseViewModel
 
     private void AddDigit(string? d)
     {
-        if (d is null) return;
-        if (_input == "0" && d != ".") _input = d;
+        // The input holds pence, so a decimal point has no place in it.
+        if (d is null || d == ".") return;
+        if (_input == "0") _input = d;
         else _input += d;
         OnPropertyChanged(nameof(Display));
     }
@@ -55,8 +56,8 @@ public class EditPriceViewModel : BaseViewModel
 
     private void Confirm()
     {
-        // A "." typed on the keypad would break the pence arithmetic.
-        if (decimal.TryParse(_input, out var pence))
+        // Digits only, so this parses as whole pence; an emptied input is the 0.00 shown.
+        if (decimal.TryParse(_input.Length == 0 ? "0" : _input, out var pence))
         {
             NewPrice = pence / 100m;
             Confirmed = true;

@@ -168,7 +168,7 @@ namespace TouchPOS.ViewModels
         // Tax—only applied when VAT is enabled
         public decimal TaxAmount => _settings.VatEnabled
             ? (!_settings.VatInclusive
-                ? Subtotal * _settings.TaxRate
+                ? (Subtotal + (_settings.VatOnDelivery ? DeliveryCharge : 0)) * _settings.TaxRate
                 : (Subtotal + (_settings.VatOnDelivery ? DeliveryCharge : 0)) * _settings.TaxRate / (1m + _settings.TaxRate))
             : 0;
 
@@ -597,6 +597,8 @@ namespace TouchPOS.ViewModels
 
             // Print kitchen only if order was never sent (pay without send to kitchen)
             bool wasNotSentToKitchen = _sentToKitchenItems.Count == 0;
+            // Items added since the last send go to the kitchen as UPDATE KITCHEN would send them.
+            if (!wasNotSentToKitchen) SendToKitchen();
 
             // With an open tab, _loadedOrderId makes this save update the existing order and not
             // create a new one.
@@ -814,7 +816,11 @@ namespace TouchPOS.ViewModels
                 // A worked case: 3 of a key were sent and the line now holds 5, so 2 are printed.
                 // If the line dropped to 1, the result is negative and nothing is printed.
                 // Reductions never reach the kitchen.
-                var deltaQty = item.Quantity - sentByKey.GetValueOrDefault(key);
+                // Each line uses up the sent quantity it covers, so of two identical picks sent and
+                // a third added, only the third is new.
+                var sentQty = sentByKey.GetValueOrDefault(key);
+                var deltaQty = item.Quantity - sentQty;
+                sentByKey[key] = Math.Max(0, sentQty - item.Quantity);
                 if (deltaQty > 0)
                     delta.Add(new OrderItem
                     {

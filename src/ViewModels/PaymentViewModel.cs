@@ -164,7 +164,9 @@ namespace TouchPOS.ViewModels
                 App.Db.GetSettings(), OrderTotal, "TouchPOS order",
                 s => System.Windows.Application.Current.Dispatcher.Invoke(() => CardStatus = s),
                 _cardCts.Token);
-            CardWaiting = false;
+            // An approved charge still counts as waiting through the pause below, so Cancel can't
+            // close the dialog before the payment is recorded.
+            CardWaiting = outcome.Result == TouchPOS.Services.CardResult.Approved;
             CardStatus = outcome.Message;
             switch (outcome.Result)
             {
@@ -198,7 +200,7 @@ namespace TouchPOS.ViewModels
         public bool CardFailed { get => _cardFailed; private set => Set(ref _cardFailed, value); }
         public bool CardUnknown { get => _cardUnknown; private set => Set(ref _cardUnknown, value); }
         public string CardStatus { get => _cardStatus; private set => Set(ref _cardStatus, value); }
-        public string CardAmount => Currency + OrderTotal.ToString("F2");
+        public string CardAmount => Currency + OrderTotal.ToString("F2", Inv);
         public string? CardTransactionCode { get; private set; }
 
         public ICommand CancelCardCommand { get; }

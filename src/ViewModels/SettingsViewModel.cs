@@ -907,9 +907,11 @@ public class SettingsViewModel : BaseViewModel
     {
         Status("Linking with your licence...");
         await LicenseService.Instance.LinkRestaurantAsync();
-        // Linking stores the result in the database, so Settings is read again and both link texts
-        // are raised.
-        Settings = App.Db.GetSettings();
+        // Linking stores the result in the database, so the three link fields are read back into
+        // Settings, leaving unsaved edits elsewhere in place, and both link texts are raised.
+        var linked = App.Db.GetSettings();
+        (Settings.RestaurantSubdomain, Settings.OrdersToken, Settings.RestaurantPosToken) =
+            (linked.RestaurantSubdomain, linked.OrdersToken, linked.RestaurantPosToken);
         foreach (var n in new[] { nameof(LinkStatus), nameof(LicenceStatus) }) OnPropertyChanged(n);
         Status(string.IsNullOrWhiteSpace(Settings.RestaurantSubdomain)
             ? "This licence isn't linked to a DrateRix restaurant. Till sales still go to your TouchPOS Back Office."

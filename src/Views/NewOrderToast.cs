@@ -17,8 +17,8 @@ namespace TouchPOS.Views;
 public static class NewOrderToast
 {
     /// <summary>
-    /// Every toast still on screen, oldest first. The count sets how far up a new one sits, and
-    /// each one removes itself here when it closes.
+    /// Every toast still on screen, oldest first, each with its slot in Tag. A new one sits in the
+    /// lowest free slot, and each one removes itself here when it closes.
     /// </summary>
     private static readonly List<Window> Open = new();
 
@@ -58,10 +58,10 @@ public static class NewOrderToast
         {
             var area = SystemParameters.WorkArea;
             w.Left = area.Right - w.ActualWidth - 16;
-            // Measured in Loaded because ActualHeight is zero until layout. This toast is already
-            // in Open, so Count is at least 1. With one open and a height of 80 the top is Bottom
-            // - 96. Slots are not repacked when a lower toast closes.
-            w.Top = area.Bottom - (w.ActualHeight + 10) * Open.Count - 6;   // stack upwards
+            // Measured in Loaded because ActualHeight is zero until layout. The slot is at least 1.
+            // In slot 1 with a height of 80 the top is Bottom - 96. Slots are not repacked when a
+            // lower toast closes; a new toast takes the lowest slot no open toast holds.
+            w.Top = area.Bottom - (w.ActualHeight + 10) * (int)w.Tag - 6;   // stack upwards
         };
         w.Closed += (_, _) => Open.Remove(w);
 
@@ -69,7 +69,10 @@ public static class NewOrderToast
         // Checking IsLoaded skips closing a toast the user has already clicked away. Stopping the
         // timer makes each toast time out once only.
         timer.Tick += (_, _) => { timer.Stop(); if (w.IsLoaded) w.Close(); };
-        // Added before Show, because Loaded fires during Show and reads Open.Count.
+        // Added before Show, because Loaded fires during Show and reads the slot.
+        int slot = 1;
+        while (Open.Any(t => (int)t.Tag == slot)) slot++;
+        w.Tag = slot;
         Open.Add(w);
         w.Show();
         timer.Start();

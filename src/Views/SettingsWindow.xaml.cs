@@ -170,12 +170,13 @@ public partial class SettingsWindow : Window
 
     static void InsertAt(TextBox tb, string text)
     {
-        int pos = tb.CaretIndex;
+        // The selection's start is the caret when nothing is selected.
+        int pos = tb.SelectionStart;
         if (tb.SelectionLength > 0)
         {
             tb.SelectedText = text;
-            // Replacing the selection puts the text where the caret was. If the caret sat at the
-            // selection's end, this lands past it.
+            // Replacing the selection puts the text at the selection's start, so the caret goes
+            // just after it.
             tb.CaretIndex = pos + text.Length;
         }
         else

@@ -120,7 +120,10 @@ public class VatReturnWindow : Window
         _body.Children.Clear();
         _body.Children.Add(Ui.Text("Loading…", 14, false, "#B0BEC5"));
 
-        (VatReturnData? d, string? error) = await VatReturnApi.LoadAsync(Key);
+        string key = Key;
+        (VatReturnData? d, string? error) = await VatReturnApi.LoadAsync(key);
+        // A late answer for a month no longer on screen is dropped; that month's own load renders.
+        if (key != Key) return;
         Render(d, error);
     }
 
@@ -140,6 +143,8 @@ public class VatReturnWindow : Window
 
         // Cleared before Render so a failed save still allows another try.
         _busy = false;
+        // The month changed while saving: the new month's load draws the screen instead.
+        if (key != Key) return;
         // Only a save without an error shows the message.
         if (error == null) _saved = "Saved for " + MonthTitle;
         // Falls back to the data shown before the save, so the screen never empties on failure.
@@ -309,12 +314,12 @@ public class VatReturnWindow : Window
     }
 
     /// <summary>
-    /// Returns null for empty or non-numeric text. Because commas become dots, "12,5" reads as 12.5
-    /// and "1,000" reads as 1.
+    /// Returns null for empty or non-numeric text. A comma before three digits groups thousands,
+    /// so "2,000" reads as 2000; any other comma becomes a dot, so "12,5" reads as 12.5.
     /// </summary>
     internal static decimal? ParseDec(TextBox? tb)
     {
-        string s = (tb?.Text ?? "").Replace(",", ".").Trim();
+        string s = System.Text.RegularExpressions.Regex.Replace(tb?.Text ?? "", @",(?=\d{3}(?!\d))", "").Replace(",", ".").Trim();
         return decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : null;
     }
 

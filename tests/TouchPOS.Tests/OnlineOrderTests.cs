@@ -12,8 +12,7 @@ public class OnlineOrderTests
 
         Assert.Equal(new[] { "accepted", "preparing", "ready", "out_for_delivery", "completed" }, o.Stages.Select(s => s.Value));
         Assert.Equal("DELIVERED", o.Stages[^1].Label);
-        Assert.Equal(new (string, string)[] { ("preparing", "PREPARING"), ("out_for_delivery", "OUT FOR DELIVERY"), ("completed", "DELIVERED") }, Walk(o));
-        Assert.Equal(("completed", "DELIVERED"), (o with { Status = "ready" }).NextStep);
+        Assert.Equal(new (string, string)[] { ("preparing", "PREPARING"), ("ready", "READY"), ("out_for_delivery", "OUT FOR DELIVERY"), ("completed", "DELIVERED") }, Walk(o));
     }
 
     [Fact]

@@ -39,7 +39,8 @@ public class OrderTests
     [Theory]
     [InlineData(true,  true,  true,  2.00, 12.00)] // inclusive: VAT taken out of items and delivery
     [InlineData(true,  true,  false, 1.67, 12.00)] // inclusive: delivery left untaxed
-    [InlineData(true,  false, true,  2.00, 14.00)] // added: items only, delivery never taxed
+    [InlineData(true,  false, true,  2.40, 14.40)] // added: on items and delivery
+    [InlineData(true,  false, false, 2.00, 14.00)] // added: on items only
     [InlineData(false, true,  true,  0.00, 12.00)] // VAT off
     public void TotalsFollowTheVatSettings(bool enabled, bool inclusive, bool onDelivery, double tax, double total)
     {
@@ -119,6 +120,17 @@ public class OrderTests
 
         Assert.Equal(12.00m, order.Total);
         Assert.Equal(order.Total, back.Total);
+    }
+
+    [Fact]
+    public void PriceKeypadTypesPenceAndIgnoresTheDecimalPoint()
+    {
+        var vm = new TouchPOS.ViewModels.EditPriceViewModel(4.50m);
+        foreach (var key in new[] { ".", "5" }) vm.DigitCommand.Execute(key);
+
+        vm.ConfirmCommand.Execute(null);
+
+        Assert.Equal((true, 45.05m), (vm.Confirmed, vm.NewPrice));
     }
 
     private static OrderItem Line(string name, decimal price) => new() { Name = name, UnitPrice = price, Quantity = 1 };
