@@ -886,22 +886,22 @@ public class Database
             // A town must start with the text, while a street only needs to contain it.
             cmd.Parameters.AddWithValue("@t", q + "%");
             cmd.Parameters.AddWithValue("@s", "%" + q + "%");
-            using var r1 = cmd.ExecuteReader();
-            var list1 = new List<PostcodeEntry>();
-            while (r1.Read()) list1.Add(new PostcodeEntry(r1.GetString(0), r1.GetString(1), r1.GetString(2)));
-            return list1;
+            using var r = cmd.ExecuteReader();
+            var list = new List<PostcodeEntry>();
+            while (r.Read()) list.Add(new PostcodeEntry(r.GetString(0), r.GetString(1), r.GetString(2)));
+            return list;
         }
-        using var cmd2 = new SqliteCommand("""
+        using var prefixCmd = new SqliteCommand("""
             SELECT Street, Postcode, Town FROM Postcodes WHERE REPLACE(UPPER(Postcode), ' ', '') LIKE @q
             UNION SELECT Street, Postcode, Town FROM AddedPostcodes WHERE REPLACE(UPPER(Postcode), ' ', '') LIKE @q
             ORDER BY Street LIMIT 60
         """, conn);
         // Spaces are removed on both sides, so "AB1 2" finds "AB12CD" stored as "AB1 2CD".
-        cmd2.Parameters.AddWithValue("@q", q.Replace(" ", "") + "%");
-        using var r2 = cmd2.ExecuteReader();
-        var list2 = new List<PostcodeEntry>();
-        while (r2.Read()) list2.Add(new PostcodeEntry(r2.GetString(0), r2.GetString(1), r2.GetString(2)));
-        return list2;
+        prefixCmd.Parameters.AddWithValue("@q", q.Replace(" ", "") + "%");
+        using var prefixReader = prefixCmd.ExecuteReader();
+        var prefixList = new List<PostcodeEntry>();
+        while (prefixReader.Read()) prefixList.Add(new PostcodeEntry(prefixReader.GetString(0), prefixReader.GetString(1), prefixReader.GetString(2)));
+        return prefixList;
     }
 
     /// <summary>Remembers a street/postcode typed in on the till if neither list has it yet.</summary>
