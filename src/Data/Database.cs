@@ -422,19 +422,19 @@ public class Database
         foreach (var t in new[] { "ItemOptions", "MenuItemOptionSets" })
             conn.ExecuteNonQuery(tx, $"DELETE FROM {t} WHERE MenuItemId IN (SELECT Id FROM MenuItems WHERE CategoryId=@id)",
                 new SqliteParameter("@id", id));
-        using (var cmd1 = conn.CreateCommand())
+        using (var cmd = conn.CreateCommand())
         {
-            cmd1.Transaction = tx;
-            cmd1.CommandText = "DELETE FROM MenuItems WHERE CategoryId=@id";
-            cmd1.Parameters.AddWithValue("@id", id);
-            cmd1.ExecuteNonQuery();
+            cmd.Transaction = tx;
+            cmd.CommandText = "DELETE FROM MenuItems WHERE CategoryId=@id";
+            cmd.Parameters.AddWithValue("@id", id);
+            cmd.ExecuteNonQuery();
         }
-        using (var cmd2 = conn.CreateCommand())
+        using (var cmd = conn.CreateCommand())
         {
-            cmd2.Transaction = tx;
-            cmd2.CommandText = "DELETE FROM Categories WHERE Id=@id";
-            cmd2.Parameters.AddWithValue("@id", id);
-            cmd2.ExecuteNonQuery();
+            cmd.Transaction = tx;
+            cmd.CommandText = "DELETE FROM Categories WHERE Id=@id";
+            cmd.Parameters.AddWithValue("@id", id);
+            cmd.ExecuteNonQuery();
         }
         tx.Commit();
         MenuEdited();
@@ -1455,9 +1455,9 @@ public class Database
         using var cmd = new SqliteCommand("UPDATE Orders SET ZReported=1 WHERE substr(CreatedAt,1,10)=@d", conn);
         cmd.Parameters.AddWithValue("@d", day);
         cmd.ExecuteNonQuery();
-        using var cmd2 = new SqliteCommand("UPDATE CashDrawerEvents SET ZReported=1 WHERE substr(OpenedAt,1,10)=@d", conn);
-        cmd2.Parameters.AddWithValue("@d", day);
-        cmd2.ExecuteNonQuery();
+        using var drawerCmd = new SqliteCommand("UPDATE CashDrawerEvents SET ZReported=1 WHERE substr(OpenedAt,1,10)=@d", conn);
+        drawerCmd.Parameters.AddWithValue("@d", day);
+        drawerCmd.ExecuteNonQuery();
     }
 
     public List<VatMonthRow> GetQuarterlyVatData(int year, int quarter)
@@ -1833,12 +1833,12 @@ public class Database
     {
         using var conn = Open();
         using var tx   = conn.BeginTransaction();
-        using var c1   = conn.CreateCommand(); c1.Transaction = tx;
-        c1.CommandText = "DELETE FROM OrderItems WHERE OrderId=@id"; c1.Parameters.AddWithValue("@id", id);
-        c1.ExecuteNonQuery();
-        using var c2   = conn.CreateCommand(); c2.Transaction = tx;
-        c2.CommandText = "DELETE FROM Orders WHERE Id=@id"; c2.Parameters.AddWithValue("@id", id);
-        c2.ExecuteNonQuery();
+        using var delItems = conn.CreateCommand(); delItems.Transaction = tx;
+        delItems.CommandText = "DELETE FROM OrderItems WHERE OrderId=@id"; delItems.Parameters.AddWithValue("@id", id);
+        delItems.ExecuteNonQuery();
+        using var delOrder = conn.CreateCommand(); delOrder.Transaction = tx;
+        delOrder.CommandText = "DELETE FROM Orders WHERE Id=@id"; delOrder.Parameters.AddWithValue("@id", id);
+        delOrder.ExecuteNonQuery();
         tx.Commit();
     }
 
