@@ -2315,10 +2315,10 @@ public class Database
             }
             // Choices are replaced wholesale, taking their sort order from the server's order.
             Exec("DELETE FROM OptionSetItems WHERE OptionSetId=@id", ("@id", setLocal));
-            var oc = 0;
+            var ocSort = 0;
             foreach (var ch in s.Choices)
                 Exec("INSERT INTO OptionSetItems (OptionSetId, Name, ExtraCharge, SortOrder) VALUES (@s,@n,@c,@o)",
-                    ("@s", setLocal), ("@n", ch.Name), ("@c", (double)ch.ExtraCharge), ("@o", oc++));
+                    ("@s", setLocal), ("@n", ch.Name), ("@c", (double)ch.ExtraCharge), ("@o", ocSort++));
             var existingLinks = new List<int>();
             using (var lc = Cmd("SELECT MenuItemId FROM MenuItemOptionSets WHERE OptionSetId=@id", ("@id", setLocal)))
             using (var lr = lc.ExecuteReader())
