@@ -1,7 +1,7 @@
 namespace TouchPOS.Models;
 
 /// <summary>
-/// Plain settings holder; the shown code does no checking of any of these values.
+/// Plain settings holder; nothing here checks any of these values.
 /// </summary>
 public class AppSettings
 {
@@ -29,8 +29,8 @@ public class AppSettings
     public string ReceiptPrinterName { get; set; } = "";
     public string KitchenPrinterName { get; set; } = "";
     /// <summary>
-    /// Kitchen and receipt printers each have both an IP and a driver name here; which one is used
-    /// is decided outside this class.
+    /// Printer jobs use Star line mode instead of ESC/POS. Kitchen and receipt printers each have
+    /// both an IP and a driver name here; which one is used is decided outside this class.
     /// </summary>
     public bool PrinterStarMode { get; set; }
 
@@ -57,10 +57,10 @@ public class AppSettings
     public string AdminPin { get; set; } = "0000";
 
     // Online ordering — shared API token + restaurant subdomain
-    public string OnlineApiToken { get; set; } = "";
     /// <summary>
-    /// These tokens are stored as plain text along with the other settings.
+    /// This token and the two below are stored as plain text along with the other settings.
     /// </summary>
+    public string OnlineApiToken { get; set; } = "";
     public string RestaurantSubdomain { get; set; } = "";
     /// <summary>Orders TV access token.</summary>
     public string OrdersToken { get; set; } = "";
@@ -89,7 +89,7 @@ public class AppSettings
     /// <summary>Paired reader id (returned on pairing).</summary>
     public string SumUpReaderId { get; set; } = "";
     /// <summary>
-    /// Only the pairing call takes a name; nothing shown here reads this property.
+    /// Name given to the reader when pairing; settings show it as the paired reader.
     /// </summary>
     public string SumUpReaderName { get; set; } = "";
 
@@ -97,8 +97,8 @@ public class AppSettings
     public decimal DeliveryCharge { get; set; } = 2.50m;
     public decimal MinimumOrder { get; set; } = 15.00m;
     /// <summary>
-    /// The delivery fee presumably lapses at this order total; the rule isn't applied in this
-    /// class.
+    /// The delivery fee lapses once the subtotal reaches this; zero turns the rule off. The rule
+    /// isn't applied in this class.
     /// </summary>
     public decimal FreeDeliveryThreshold { get; set; } = 30.00m;
 
