@@ -20,19 +20,17 @@ public class Order
     public decimal Subtotal => Items.Sum(i => i.LineTotal);
 
     /// <summary>
-    /// VAT portion of the order. When VatEnabled is true, extracted from (or added to) the total
-    /// based on whether the order is VAT-inclusive. The delivery charge is part of the taxable
-    /// amount when VatOnDelivery is set. When VatEnabled is false, returns 0.
+    /// TaxRate is a fraction, so 0.20 means 20%.
     /// </summary>
     public decimal TaxRate { get; set; } = 0.20m;
-    /// <summary>
-    /// The summary above describes TaxAmount; TaxRate is a fraction, so 0.20 means 20%.
-    /// </summary>
     public bool VatEnabled { get; set; } = true;
     public bool VatInclusive { get; set; } = true;
     public bool VatOnDelivery { get; set; } = true;
 
     /// <summary>
+    /// VAT portion of the order. When VatEnabled is true, extracted from (or added to) the total
+    /// based on whether the order is VAT-inclusive. The delivery charge is part of the taxable
+    /// amount when VatOnDelivery is set. When VatEnabled is false, returns 0.
     /// Inclusive VAT is already inside Subtotal, so Total must not add TaxAmount again for
     /// inclusive orders.
     /// </summary>
