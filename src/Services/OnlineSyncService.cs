@@ -21,7 +21,7 @@ public static class OnlineSyncService
     /// </summary>
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
-    // §9 — Sync rule 1: orders push to every linked back office. The licensed one always
+    // Orders push to every linked back office. The licensed one always
     // takes them; the restaurant back office takes them in addition when linked.
     private const string BackOfficeOrders = "https://backoffice.example/api/merchant/pos_sync.php";
     private const string BackOfficeZReport = "https://backoffice.example/api/merchant/pos_z_report.php";
@@ -122,7 +122,7 @@ public static class OnlineSyncService
     /// Pushes a finished order — once to the licensed back office and, when the venue
     /// is linked to one, once to the restaurant's. Two independent destinations:
     /// succeeding on one must never mark the order synced at the other.
-    /// Online-origin orders skip the restaurant copy — §9 rule 7, they originated there.
+    /// Online-origin orders skip the restaurant copy, they originated there.
     /// </summary>
     public static async Task PushOrderAsync(Order order)
     {
@@ -137,7 +137,7 @@ public static class OnlineSyncService
         // skipped, and it is marked synced so the retry timer never picks it up.
         if (order.ClerkName == "Online")
         {
-            // §9 rule 7 — originated on the restaurant's own system; mark done, never push back.
+            // Originated on the restaurant's own system; mark done, never push back.
             App.Db.MarkOrderRestaurantSynced(order.Id);
             return;
         }
@@ -172,11 +172,11 @@ public static class OnlineSyncService
     {
         // The value is written as local wall-clock time with no zone, the same format
         // SendOrderAsync uses for created_at.
-        string updatedAt = createdAt.ToString("yyyy-MM-dd HH:mm:ss");
+        string createdAtText = createdAt.ToString("yyyy-MM-dd HH:mm:ss");
         lock (DeletesLock)
         {
             var pending = PendingDeletes();
-            pending.Add(new Dictionary<string, string> { ["pos_order_id"] = posOrderId.ToString(), ["created_at"] = updatedAt });
+            pending.Add(new Dictionary<string, string> { ["pos_order_id"] = posOrderId.ToString(), ["created_at"] = createdAtText });
             App.Db.SetSyncValue(PendingDeletesKey,
                 System.Text.Json.JsonSerializer.Serialize(pending));
         }
@@ -194,7 +194,7 @@ public static class OnlineSyncService
             {
                 try
                 {
-                    await PostAsync(url, token, new { action = "delete", pos_order_id = posOrderId.ToString(), created_at = updatedAt });
+                    await PostAsync(url, token, new { action = "delete", pos_order_id = posOrderId.ToString(), created_at = createdAtText });
                 }
                 catch { }
             });
@@ -203,7 +203,7 @@ public static class OnlineSyncService
 
     /// <summary>
     /// A saved order was edited (resized / items changed) — mark it for resync so the
-    /// back office resizes its merchant order too, and retry. §9 resize-down.
+    /// back office resizes its merchant order too, and retry.
     /// </summary>
     public static void OrderEdited(int orderId)
     {
@@ -300,7 +300,7 @@ public static class OnlineSyncService
                 new { name = d.name, unpaid = d.unpaid, unsettled = d.unsettled, total = d.unpaid + d.unsettled }),
         };
 
-        // 7b / §9 — every linked back office gets the report, licensed POS too.
+        // Every linked back office gets the report, licensed POS too.
         string licenceKey = LicenseService.Instance.ValidKey;
         if (licenceKey.Length > 0)
         {
