@@ -152,19 +152,19 @@ public static class MenuSyncService
         if (!r.TryGetProperty("version", out var v)) return null;
         var menu = new ServerMenu { Version = v.GetString() ?? "" };
         foreach (var c in r.GetProperty("categories").EnumerateArray())
-            menu.Categories.Add(new(su(c, "id"), ss(c, "name", ""), ss(c, "color", "#2196F3"), su(c, "sort_order")));
+            menu.Categories.Add(new(Int(c, "id"), Str(c, "name", ""), Str(c, "color", "#2196F3"), Int(c, "sort_order")));
         foreach (var i in r.GetProperty("items").EnumerateArray())
-            menu.Items.Add(new(su(i, "id"), ss(i, "name", ""), sv(i, "price"), su(i, "category_id"),
-                ss(i, "color", "#4CAF50"), !(i.TryGetProperty("available", out var a) && a.ValueKind == JsonValueKind.False), su(i, "sort_order")));
+            menu.Items.Add(new(Int(i, "id"), Str(i, "name", ""), Dec(i, "price"), Int(i, "category_id"),
+                Str(i, "color", "#4CAF50"), !(i.TryGetProperty("available", out var a) && a.ValueKind == JsonValueKind.False), Int(i, "sort_order")));
         foreach (var o in r.GetProperty("option_sets").EnumerateArray())
         {
             var choices = o.TryGetProperty("items", out var arr)
-                ? arr.EnumerateArray().Select(x => new ServerMenu.Choice(ss(x, "name", ""), sv(x, "extra_charge"))).ToList()
+                ? arr.EnumerateArray().Select(x => new ServerMenu.Choice(Str(x, "name", ""), Dec(x, "extra_charge"))).ToList()
                 : new List<ServerMenu.Choice>();
             var ids = o.TryGetProperty("menu_item_ids", out var mids)
                 ? mids.EnumerateArray().Select(x => x.GetInt32()).ToList()
                 : new List<int>();
-            menu.Sets.Add(new(su(o, "id"), ss(o, "name", ""), ss(o, "color", "#2A2A4A"), choices, ids));
+            menu.Sets.Add(new(Int(o, "id"), Str(o, "name", ""), Str(o, "color", "#2A2A4A"), choices, ids));
         }
         return menu;
     }
@@ -196,15 +196,15 @@ public static class MenuSyncService
         return (maps, r.GetProperty("version").GetString() ?? "");
     }
 
-    internal static string ss(JsonElement e, string n, string d) =>
+    internal static string Str(JsonElement e, string n, string d) =>
         e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? d : d;
 
     /// <summary>
     /// Missing or non-numeric values read as 0; a number that does not fit in an int throws.
     /// </summary>
-    internal static int su(JsonElement e, string n) =>
+    internal static int Int(JsonElement e, string n) =>
         e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
 
-    internal static decimal sv(JsonElement e, string n) =>
+    internal static decimal Dec(JsonElement e, string n) =>
         e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDecimal() : 0m;
 }
