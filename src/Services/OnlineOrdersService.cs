@@ -174,12 +174,12 @@ public static class OnlineOrdersService
 
             // Anything else that arrives — paid already, so nobody is waiting on a beep — is
             // handed over: the till puts it on a table and the card is done.
-            List<OnlineOrder> fresh2;
+            List<OnlineOrder> arrivals;
             bool first;
             lock (Seen)
             {
                 first = _firstPoll;
-                fresh2 = fresh.Where(o => !Announced.Contains(o.Id) && o.Status != "rejected").ToList();
+                arrivals = fresh.Where(o => !Announced.Contains(o.Id) && o.Status != "rejected").ToList();
                 // Every fetched id is recorded here, including rejected and pending ones. That way
                 // each order is handed to OrderArrived at most once for as long as this orders
                 // life lasts.
@@ -187,22 +187,22 @@ public static class OnlineOrdersService
             }
             // On the first fetch after Start or Restart, everything already on the site is only
             // recorded. Nothing is handed over, so old orders don't all land on tables at startup.
-            if (!first && fresh2.Count > 0)
+            if (!first && arrivals.Count > 0)
             {
                 // If pending orders already beeped on this fetch, the arrival stays silent. Only
                 // orders that are past pending earn their own beep.
-                bool ring = pending.Count == 0 && fresh2.Any(o => !o.IsPending);
-                Ui(() => { if (ring) System.Media.SystemSounds.Exclamation.Play(); foreach (var o in fresh2) OrderArrived?.Invoke(o); });
+                bool ring = pending.Count == 0 && arrivals.Any(o => !o.IsPending);
+                Ui(() => { if (ring) System.Media.SystemSounds.Exclamation.Play(); foreach (var o in arrivals) OrderArrived?.Invoke(o); });
             }
 
             // An accepted or completed order prints exactly once, if the settings ask for it —
             // but not the orders already there at the first fetch.
-            var book = fresh.Where(o => o.Status != "pending" && o.Status != "rejected").ToList();
-            bool first2;
+            var toPrint = fresh.Where(o => o.Status != "pending" && o.Status != "rejected").ToList();
+            bool firstForPrint;
             // _firstPoll is cleared only here, after both the hand-over step and the printing step
             // have read it, so both steps skip the same first fetch.
-            lock (Seen) { first2 = _firstPoll; _firstPoll = false; }
-            foreach (var o in book)
+            lock (Seen) { firstForPrint = _firstPoll; _firstPoll = false; }
+            foreach (var o in toPrint)
             {
                 bool justRecorded;
                 lock (Seen)
@@ -215,7 +215,7 @@ public static class OnlineOrdersService
                 // print later either.
                 // A print that throws loses its mark, so the next fetch prints it, and this fetch
                 // still refreshes the list.
-                if (justRecorded && !first2 && settings.PrintOnlineOrders)
+                if (justRecorded && !firstForPrint && settings.PrintOnlineOrders)
                     try { await PrintAsync(o, settings); }
                     catch { lock (Seen) Printed.Remove(o.Id); }
             }
@@ -375,7 +375,7 @@ public static class OnlineOrdersService
                         opts.Add(set != "" ? set + "::" + nm : nm);
                     }
                 items.Add(new OnlineOrderItem(
-                    Str(i, "item_name") is { Length: > 0 } iname1 ? iname1 : Str(i, "name"),
+                    Str(i, "item_name") is { Length: > 0 } itemName ? itemName : Str(i, "name"),
                     Math.Max(1, Int(i, "quantity")),
                     Dec(i, "unit_price") is not 0m and var up ? up : Dec(i, "price"),
                     opts,
@@ -407,16 +407,16 @@ public static class OnlineOrdersService
             "sumup" or "card_machine" or "card" or "trustpay" or "stripe" => "card",   // All other kinds of card
             _ => "online",
         };
-        var order = new OnlineOrder(
+        return new OnlineOrder(
             id, number, status,
-            Str(d, "service_type") is { Length: > 0 } svc1 ? svc1 : Str(d, "service") is { Length: > 0 } svc2 ? svc2 : "delivery",
+            Str(d, "service_type") is { Length: > 0 } serviceType ? serviceType : Str(d, "service") is { Length: > 0 } service ? service : "delivery",
             Str(d, "customer_name"),
-            Str(d, "customer_phone") is { Length: > 0 } ph1 ? ph1 : Str(d, "phone"),
-            Str(d, "delivery_address") is { Length: > 0 } ad1 ? ad1 : Str(d, "address"),
+            Str(d, "customer_phone") is { Length: > 0 } phone ? phone : Str(d, "phone"),
+            Str(d, "delivery_address") is { Length: > 0 } address ? address : Str(d, "address"),
             items, Dec(d, "subtotal"),
             Dec(d, "delivery_fee") is not 0m and var fee ? fee : Dec(d, "delivery_charge"),
             Dec(d, "discount_amount"), Dec(d, "total"),
-            Str(d, "notes") is { Length: > 0 } n1 ? n1 : Str(d, "order_notes"),
+            Str(d, "notes") is { Length: > 0 } notes ? notes : Str(d, "order_notes"),
             Str(d, "created_at"),
             rawPayment,
             Str(d, "scheduled_time"),
@@ -429,7 +429,6 @@ public static class OnlineOrdersService
         // lowercased. IsCard and the report totals depend on these raw names.
         RawPayment = Str(d, "payment_method").ToLowerInvariant(),
         };
-        return order;
     }
 
     /// <summary>True for any card payment, whatever kind of card the site named.</summary>
