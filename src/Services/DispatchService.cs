@@ -35,7 +35,7 @@ public static class DispatchService
             // Drivers without a valid id or without a name are dropped.
             var drivers = Arr(d, "drivers").Where(x => I(x, "id", -1) >= 0 && S(x, "name").Length > 0)
                 .Select(x => new Driver { Id = I(x, "id"), Name = S(x, "name"), Phone = S(x, "phone") }).ToList();
-            var active = Arr(d, "active").Select(a => Pack(a)).Where(x => x != null).Select(x => x!).ToList();
+            var active = Arr(d, "active").Select(a => ParseDelivery(a)).Where(x => x != null).Select(x => x!).ToList();
             var pool = Arr(d, "pool").Where(p => I(p, "id", -1) >= 0)
                 .Select(p => new PoolDelivery(I(p, "id"), S(p, "order_number"), S(p, "customer_name"),
                     S(p, "delivery_address"), D(p, "total"), S(p, "payment_method"))).ToList();
@@ -45,7 +45,7 @@ public static class DispatchService
                 // Takes the time of day from a "yyyy-MM-dd HH:mm:ss" stamp, so "2024-05-01
                 // 18:42:10" becomes "18:42". A stamp shorter than 16 characters is kept as it
                 // stands.
-                return Pack(a, at.Length >= 16 ? at.Substring(11, 5) : at);
+                return ParseDelivery(a, at.Length >= 16 ? at.Substring(11, 5) : at);
             }).Where(x => x != null).Select(x => x!).ToList();
             var pos = new PosStatusMap();
             foreach (var p in Arr(d, "pos"))
@@ -150,7 +150,7 @@ public static class DispatchService
     }
 
     /// <summary>One active/delivered row decoded from the dispatch feed.</summary>
-    internal static ActiveDelivery? Pack(JsonElement a, string completedAt = "")
+    internal static ActiveDelivery? ParseDelivery(JsonElement a, string completedAt = "")
     {
         var id = I(a, "do_id", -1); var driverId = I(a, "driver_id", -1); var orderId = I(a, "order_id", -1);
         // Rows missing any of the delivery, driver or order ids give null and are filtered out by

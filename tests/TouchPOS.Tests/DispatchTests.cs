@@ -45,7 +45,7 @@ public class DispatchTests
     }
 
     [Fact]
-    public void PackDropsARowLackingAnyId()
+    public void ParseDeliveryDropsARowLackingAnyId()
     {
         using var doc = JsonDocument.Parse("""
             [ { "do_id": 5, "driver_id": 2, "order_id": "41", "driver_name": "Amy", "total": "18.50" },
@@ -54,7 +54,7 @@ public class DispatchTests
               { "do_id": 7, "driver_id": 2 } ]
             """);
 
-        var rows = doc.RootElement.EnumerateArray().Select(a => DispatchService.Pack(a, "18:42")).ToList();
+        var rows = doc.RootElement.EnumerateArray().Select(a => DispatchService.ParseDelivery(a, "18:42")).ToList();
 
         Assert.Equal(new ActiveDelivery?[] { new(5, 2, 41, "Amy", "", "", "", 18.50m, "", "18:42"), null, null, null }, rows);
     }
