@@ -32,11 +32,11 @@ namespace TouchPOS.Services {
         public static async Task<(System.Collections.Generic.List<LiveDriver>? Drivers, string? Error)> LoadAsync() {
             // Both the website link and the till token must be set before any request is made.
             var url = RestaurantLink.Url("api/merchant/driver_locations.php");
-            var pin = RestaurantLink.PosToken;
-            if (url is null || pin.Length == 0)
+            var token = RestaurantLink.PosToken;
+            if (url is null || token.Length == 0)
                 return (null, "Link your restaurant in Settings → DrateRix to see drivers.");
 
-            var (ok, body) = await RestHttp.GetAsync(url, pin);
+            var (ok, body) = await RestHttp.GetAsync(url, token);
             using var json = body;
             // A body without a "locations" property counts as unreachable, so an error is returned
             // rather than an empty list.

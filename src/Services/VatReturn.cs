@@ -22,11 +22,11 @@ namespace TouchPOS.Services {
 
         public static async Task<(VatReturnData? Data, string? Error)> LoadAsync(string month) {
             var url = RestaurantLink.Url("api/merchant/vat_return.php");
-            var pin = RestaurantLink.PosToken;
-            if (url is null || pin.Length == 0)
+            var token = RestaurantLink.PosToken;
+            if (url is null || token.Length == 0)
                 return (null, "Link your restaurant in Settings → DrateRix first.");
             // The month is appended to the query string exactly as passed in.
-            var (ok, j) = await RestHttp.GetAsync(url + "?month=" + month, pin);
+            var (ok, j) = await RestHttp.GetAsync(url + "?month=" + month, token);
             return Handle(ok, j);
         }
 
@@ -34,8 +34,8 @@ namespace TouchPOS.Services {
         public static async Task<(VatReturnData? Data, string? Error)> SaveAsync(string month,
                 decimal flatRate, decimal capitalVat, decimal capitalNet) {
             var url = RestaurantLink.Url("api/merchant/vat_return.php");
-            var pin = RestaurantLink.PosToken;
-            if (url is null || pin.Length == 0)
+            var token = RestaurantLink.PosToken;
+            if (url is null || token.Length == 0)
                 return (null, "Link your restaurant in Settings → DrateRix first.");
             var body = new {
                 month, flatRate,
@@ -43,7 +43,7 @@ namespace TouchPOS.Services {
             };
             // Saving returns the figures the server sends back, through the same handling as a
             // load.
-            var (ok, j) = await RestHttp.PostAsync(url, pin, body);
+            var (ok, j) = await RestHttp.PostAsync(url, token, body);
             return Handle(ok, j);
         }
 
@@ -54,13 +54,13 @@ namespace TouchPOS.Services {
                 var r = j.RootElement;
                 // A section that is absent or not a JSON object gives an empty line list instead
                 // of failing.
-                List<VatLine> Lines(string l) => r.TryGetProperty(l, out var o) && o.ValueKind == JsonValueKind.Object
+                List<VatLine> Lines(string section) => r.TryGetProperty(section, out var o) && o.ValueKind == JsonValueKind.Object
                     ? [.. RestHttp.Arr(o, "by_method").Select(x =>
                         new VatLine(RestHttp.S(x, "method", ""), RestHttp.I(x, "count", 0), RestHttp.D(x, "gross", 0m)))]
                     : new List<VatLine>();
                 // A missing section yields a default element, which the RestHttp readers are given
                 // in place of an object, so counts and totals fall back to their defaults.
-                JsonElement Obj(string m) => r.TryGetProperty(m, out var o) ? o : default;
+                JsonElement Obj(string section) => r.TryGetProperty(section, out var o) ? o : default;
                 // The failure check runs after the local helpers are declared but before any data
                 // is read, so a server error message wins over partial figures.
                 if (!ok || !RestHttp.B(r, "success", false))
