@@ -242,7 +242,7 @@ namespace TouchPOS.ViewModels
             => _settings.VatInclusive ? "VAT incl." : "VAT";
         public bool HasDeliveryCharge => DeliveryCharge > 0;
 
-        // ✦ NEW: Navigation state
+        // Navigation state
         public bool IsItemsVisible
         {
             get => _isItemsVisible;
@@ -255,7 +255,7 @@ namespace TouchPOS.ViewModels
         }
         public bool IsCategoryView => !_isItemsVisible && !_isOptionsVisible;
 
-        // ✦ NEW: Options state
+        // Options state
         public bool IsItemsViewActive => _isItemsVisible && !_isOptionsVisible;
         public bool IsOptionsVisible
         {
@@ -610,7 +610,7 @@ namespace TouchPOS.ViewModels
 
             App.Db.SaveOrder(order);
 
-            // ✦ Release the table only if this was an EatIn tab
+            // Release the table only if this was an EatIn tab
             if (_orderType == OrderType.EatIn && !string.IsNullOrEmpty(TableNumber))
                 FreeTable(TableNumber);
 
@@ -623,11 +623,11 @@ namespace TouchPOS.ViewModels
             if (wasNotSentToKitchen)
                 PrintService.PrintKitchenAsync(order, _settings);
 
-            // ✦ Auto-open the till for a paid-up collection order
+            // Auto-open the till for a paid-up collection order
             if (order.OrderType == OrderType.Collection && order.PaymentMethod != PaymentMethod.None)
                 PrintService.OpenCashDrawerAsync(_settings);
 
-            // ✦ Push to website (fire and forget)
+            // Push to website (fire and forget)
             _ = PushAndMarkAsync(order);
 
             // ClearOrder leaves the customer and driver in place, so they are reset here for the
@@ -657,7 +657,7 @@ namespace TouchPOS.ViewModels
             FloorPlanRequested?.Invoke();
         }
 
-        // ✦ Called by MainWindow after the overlay FloorPlanView closes
+        // Called by MainWindow after the floor plan window closes
         public void HandleFloorPlanResult(FloorPlanViewModel fpVm)
         {
             if (fpVm.ChosenTable != null && fpVm.FoundOpenOrder != null)
@@ -687,7 +687,7 @@ namespace TouchPOS.ViewModels
             }
         }
 
-        // ✦ Load an existing order so additional items can be appended
+        // Load an existing order so additional items can be appended
         public void LoadExistingOrder(Order order)
         {
             _loadedOrderId = order.Id;
@@ -709,7 +709,7 @@ namespace TouchPOS.ViewModels
             NotifyTotals();
         }
 
-        // ✦ Build current order state as an Order object
+        // Build current order state as an Order object
         private Order BuildCurrentOrder(OrderStatus status = OrderStatus.Open) => new Order
         {
             Id = _loadedOrderId,          // 0 = new, >0 = update existing
