@@ -587,9 +587,9 @@ namespace TouchPOS.ViewModels
 
         private void OpenPayment()
         {
-            // Collection counts as delivery for the payment dialog as well.
-            var isDelivery = _orderType == OrderType.Delivery || _orderType == OrderType.Collection;
-            var vm = new PaymentViewModel(Total, _settings.Currency, isDelivery);
+            // Collection and delivery orders may be confirmed unpaid; eat-in orders may not.
+            var allowNotPaid = _orderType == OrderType.Delivery || _orderType == OrderType.Collection;
+            var vm = new PaymentViewModel(Total, _settings.Currency, allowNotPaid);
             var win = new PaymentWindow(vm);
             win.ShowDialog();
 
