@@ -502,7 +502,7 @@ namespace TouchPOS.ViewModels
         private void EditItemPrice(OrderItem? item)
         {
             if (item == null) return;
-            var vm = new ViewModels.EditPriceViewModel(item.UnitPrice);
+            var vm = new EditPriceViewModel(item.UnitPrice);
             var win = new EditPriceWindow(vm);
             win.ShowDialog();
             if (!vm.Confirmed) return;

@@ -16,7 +16,7 @@ namespace TouchPOS.ViewModels
             get => _selectedOrder;
             // Selecting a delivery order (type 2) preselects its current driver by name match; any
             // other selection, or no driver name, clears the driver pick.
-            set { Set(ref _selectedOrder, value); OnPropertyChanged(nameof(IsDeliverySelected)); if (value?.OrderType == 2 && !string.IsNullOrEmpty(value.DriverName)) SelectedDriver = System.Linq.Enumerable.FirstOrDefault(Drivers, d => d.Name == value.DriverName); else SelectedDriver = null; }
+            set { Set(ref _selectedOrder, value); OnPropertyChanged(nameof(IsDeliverySelected)); if (value?.OrderType == 2 && !string.IsNullOrEmpty(value.DriverName)) SelectedDriver = Drivers.FirstOrDefault(d => d.Name == value.DriverName); else SelectedDriver = null; }
         }
         private Driver? _selectedDriver;
         public Driver? SelectedDriver { get => _selectedDriver; set => Set(ref _selectedDriver, value); }
@@ -79,8 +79,8 @@ namespace TouchPOS.ViewModels
             Orders.Clear();
             var all = App.Db.GetOrdersByDate(DateTime.Today);
             _allCount = all.Count;
-            _unpaidCount = System.Linq.Enumerable.Count(all, o => o.IsUnpaid);
-            foreach (var o in UnpaidOnly ? System.Linq.Enumerable.Where(all, o => o.IsUnpaid) : all)
+            _unpaidCount = all.Count(o => o.IsUnpaid);
+            foreach (var o in UnpaidOnly ? all.Where(o => o.IsUnpaid) : all)
                 Orders.Add(o);
             OnPropertyChanged(nameof(AllLabel));
             OnPropertyChanged(nameof(UnpaidLabel));

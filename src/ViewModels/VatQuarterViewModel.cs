@@ -78,7 +78,7 @@ public class VatQuarterViewModel : BaseViewModel
         OnPropertyChanged(nameof(QuarterLabel)); OnPropertyChanged(nameof(MonthRange));
         // CanGoNext depends on the quarter just changed, so the Next button is asked to
         // re-evaluate.
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
         Refresh();
     }
 
@@ -89,7 +89,7 @@ public class VatQuarterViewModel : BaseViewModel
         else _quarter++;
         OnPropertyChanged(nameof(Quarter)); OnPropertyChanged(nameof(Year));
         OnPropertyChanged(nameof(QuarterLabel)); OnPropertyChanged(nameof(MonthRange));
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
         Refresh();
     }
 
