@@ -54,7 +54,8 @@ namespace TouchPOS.ViewModels
                 Set(ref _selectedCategory, value);
                 LoadMenuItems();
             }
-        }        public bool HasOpenTab => _loadedOrderId > 0;
+        }
+        public bool HasOpenTab => _loadedOrderId > 0;
 
         public string TableNumber
         {

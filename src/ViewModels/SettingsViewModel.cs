@@ -344,7 +344,7 @@ public class SettingsViewModel : BaseViewModel
     private OptionSet? _selectedAttachedSet, _selectedAvailableSet;
     public OptionSet? SelectedAttachedSet  { get => _selectedAttachedSet;  set => Set(ref _selectedAttachedSet,  value); }
     public OptionSet? SelectedAvailableSet { get => _selectedAvailableSet; set => Set(ref _selectedAvailableSet, value); }
-       public string EditSetName        { get => _editSetName;        set => Set(ref _editSetName,        value); }
+    public string EditSetName        { get => _editSetName;        set => Set(ref _editSetName,        value); }
     public string EditSetColor       { get => _editSetColor;       set => Set(ref _editSetColor,       value); }
     public string NewSetItemName     { get => _newSetItemName;     set => Set(ref _newSetItemName,     value); }
     public string NewSetItemCharge   { get => _newSetItemCharge;   set => Set(ref _newSetItemCharge,   value); }
@@ -482,7 +482,7 @@ public class SettingsViewModel : BaseViewModel
         DeleteItemCommand    = new RelayCommand(DeleteItem,() => SelectedItem != null && !IsNewItemMode);
         // Resets to the first filter entry, which is always "All Categories".
         ClearSearchCommand   = new RelayCommand(() => { SearchText = ""; CategoryFilter = FilterCategories.FirstOrDefault(); });
-           AttachSetCommand      = new RelayCommand(AttachSet);
+        AttachSetCommand      = new RelayCommand(AttachSet);
         DetachSetCommand      = new RelayCommand(DetachSet);
         AddOptionSetCommand   = new RelayCommand(AddOptionSet);
         SaveOptionSetCommand  = new RelayCommand(SaveOptionSet);
