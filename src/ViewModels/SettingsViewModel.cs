@@ -366,8 +366,8 @@ public class SettingsViewModel : BaseViewModel
     private string _pairingCode = "";
     public string PairingCode { get => _pairingCode; set => Set(ref _pairingCode, value ?? ""); }
 
-    private string _readerName = "Till";
-    public string NewReaderName { get => _readerName; set => Set(ref _readerName, value ?? ""); }
+    private string _newReaderName = "Till";
+    public string NewReaderName { get => _newReaderName; set => Set(ref _newReaderName, value ?? ""); }
 
     private string _readerStatus = "";
     public string ReaderStatus { get => _readerStatus; set => Set(ref _readerStatus, value); }
