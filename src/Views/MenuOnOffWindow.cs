@@ -166,15 +166,15 @@ public class MenuOnOffWindow : Window
             {
                 // Copy the loop variable so each button's handler toggles its own dish, not
                 // whichever dish the loop ended on.
-                var office = d;
+                var dish = d;
                 var row = new DockPanel { Margin = new Thickness(0, 4, 0, 4), LastChildFill = true };
-                var btn = Ui.Button(office.Available ? "ON" : "OFF",
-                                    office.Available ? "#2E7D32" : "#455A64",
-                                    async () => await ToggleAsync(office), 46, 110, 16);
+                var btn = Ui.Button(dish.Available ? "ON" : "OFF",
+                                    dish.Available ? "#2E7D32" : "#455A64",
+                                    async () => await ToggleAsync(dish), 46, 110, 16);
                 DockPanel.SetDock(btn, Dock.Right);
                 row.Children.Add(btn);
-                var label = Ui.Text($"{office.Name}  ·  {Cur}{office.Price:0.00}", 17, false,
-                                    office.Available ? "#FFFFFF" : "#90A4AE");
+                var label = Ui.Text($"{dish.Name}  ·  {Cur}{dish.Price:0.00}", 17, false,
+                                    dish.Available ? "#FFFFFF" : "#90A4AE");
                 label.VerticalAlignment = VerticalAlignment.Center;
                 row.Children.Add(label);
                 _list.Children.Add(row);
