@@ -153,7 +153,7 @@ public partial class OnlineOrdersWindow : Window
     private async void AcceptClick(object sender, RoutedEventArgs e) => await Run("accepted", "Accepting...");
     private async void NextClick(object sender, RoutedEventArgs e)
     {
-        if (_selected?.NextStep is { } step) await Run(step.Item1, "Updating...");
+        if (_selected?.NextStep is { } step) await Run(step.Value, "Updating...");
     }
 
     private async void RejectClick(object sender, RoutedEventArgs e)
