@@ -77,7 +77,7 @@ public partial class SettingsWindow : Window
                     _focusedBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                     // MoveFocus may land on a control that is not a text box. Then the keyboard
                     // keeps typing into the previous box.
-                    if (Keyboard.FocusedElement is TextBox tb2) _focusedBox = tb2;
+                    if (Keyboard.FocusedElement is TextBox next) _focusedBox = next;
                     // Return early so the focus just moved forward is not pulled back to the old
                     // box below.
                     return;

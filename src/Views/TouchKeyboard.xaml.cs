@@ -50,12 +50,12 @@ public partial class TouchKeyboard : UserControl
                     // Single-line field — Enter submits: hide the keyboard,
                     // drop keyboard focus and push the field text back to its
                     // binding source.
-                    var ent = Target;
+                    var field = Target;
                     // Capture the field first, because Close_Click sets Target to null and the
                     // binding update below still needs it.
                     Close_Click(this, e);
                     Keyboard.ClearFocus();
-                    ent.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                    field.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
                 }
                 return;
             case "CLR": Target.Text = ""; Target.SelectionStart = 0; return;

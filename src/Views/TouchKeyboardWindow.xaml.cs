@@ -74,7 +74,7 @@ namespace TouchPOS.Views
                     if ((now - _lastShiftTap).TotalMilliseconds < 400)
                     {
                         _capsLock = !_capsLock;
-                        _shifted = _capsLock ? true : false;
+                        _shifted = _capsLock;
                         _lastShiftTap = DateTime.MinValue;
                     }
                     else
