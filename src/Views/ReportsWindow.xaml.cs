@@ -22,7 +22,6 @@ public partial class ReportsWindow : Window
 
     private void VatReturn_Click(object sender, RoutedEventArgs e)
     {
-        var v = new VatReturnWindow { Owner = this };
-        v.ShowDialog();
+        new VatReturnWindow { Owner = this }.ShowDialog();
     }
 }
