@@ -586,7 +586,7 @@ public class Database
             itemInserted++;
         }
 
-        // Also populate itemMap with any newly inserted item IDs (those skipped above were already in map)
+        // Also map the items already linked here that this import doesn't list, so their set links resolve
         foreach (var kv in existingItemMap)
             if (!itemMap.ContainsKey(kv.Key)) itemMap[kv.Key] = kv.Value;
 
